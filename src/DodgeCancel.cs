@@ -189,10 +189,10 @@ namespace DodgeCancel
                     if (hash == 0) continue;
                     a.CrossFadeInFixedTime(hash, 0.1f, l);
                 }
-                // if it keeps happening, hands off
-                if (_tries >= 3) { LastCancel = -100f; }
                 Log.LogWarning("Stuck in an attack animation after a cancel (" + (PrevAttack(me)?.m_attackAnimation ?? "?")
                     + "): put back to the last normal pose after " + (Time.time - LastCancel).ToString("0.00") + " s.");
+                // if it keeps happening, hands off
+                if (_tries >= 3) { LastCancel = -100f; }
             }
             catch (Exception e)
             {
