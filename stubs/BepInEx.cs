@@ -1,6 +1,7 @@
 // Stand-in for the BepInEx mod loader's API, which no registry serves: only the members the plugin calls,
 // written from its callers. Settings go to BepInEx/config/<GUID>.cfg below the working folder.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -46,17 +47,20 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly string _path;
+        private readonly List<string> _lines;
 
-        public ConfigFile(string path) { _path = path; }
+        public ConfigFile(string path)
+        {
+            _path = path;
+            _lines = File.Exists(path) ? new List<string>(File.ReadAllLines(path)) : new List<string>();
+        }
 
         // Returns the value the file holds under [section] key; an entry it lacks is written there first,
         // with its description and default.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var lines = File.Exists(_path) ? new System.Collections.Generic.List<string>(File.ReadAllLines(_path))
-                : new System.Collections.Generic.List<string>();
             string current = null;
-            foreach (string line in lines)
+            foreach (string line in _lines)
             {
                 string l = line.Trim();
                 int eq = l.IndexOf('=');
@@ -67,19 +71,19 @@ namespace BepInEx.Configuration
                         Value = (T)Convert.ChangeType(l.Substring(eq + 1).Trim(), typeof(T), CultureInfo.InvariantCulture)
                     };
             }
-            int at = lines.IndexOf("[" + section + "]");
+            int at = _lines.IndexOf("[" + section + "]");
             if (at < 0)
             {
-                lines.Add("[" + section + "]");
-                lines.Add("");
-                at = lines.Count;
+                _lines.Add("[" + section + "]");
+                _lines.Add("");
+                at = _lines.Count;
             }
             else
-                while (++at < lines.Count && !lines[at].StartsWith("[")) { }
+                while (++at < _lines.Count && !_lines[at].StartsWith("[")) { }
             string text = Convert.ToString(defaultValue, CultureInfo.InvariantCulture);
-            lines.InsertRange(at, new[] { "## " + description, "# Default value: " + text, key + " = " + text, "" });
+            _lines.InsertRange(at, new[] { "## " + description, "# Default value: " + text, key + " = " + text, "" });
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
-            File.WriteAllLines(_path, lines);
+            File.WriteAllLines(_path, _lines);
             return new ConfigEntry<T> { Value = defaultValue };
         }
     }
