@@ -234,7 +234,8 @@ namespace DodgeCancel {
     [HarmonyPatch(typeof(Attack), "OnAttackTrigger")]
     [HarmonyPostfix]
     public static void OnAttackTrigger_Postfix(Attack __instance) {
-      _landed = __instance;
+      Player me = Player.m_localPlayer;
+      if (me != null && __instance == CurrentAttack(me)) _landed = __instance;
     }
   }
 }
