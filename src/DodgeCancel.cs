@@ -144,7 +144,6 @@ namespace DodgeCancel
         {
             Player me = Player.m_localPlayer;
             Animator a = me != null ? Anim(me) : null;
-            ZSyncAnimation zz = me != null ? ZAnim(me) : null;
             if (a == null || !Unstick.Value) { return; }
             try
             {
@@ -182,7 +181,7 @@ namespace DodgeCancel
                 SkipUntil = -1f;
                 NoAttackUntil = Time.time + 0.1f;
                 a.speed = 1f;
-                zz?.SetTrigger("attack_abort");
+                ZAnim(me)?.SetTrigger("attack_abort");
                 for (int l = 0; l < a.layerCount; l++)
                 {
                     int hash = _calm[l];
