@@ -39,7 +39,7 @@ namespace DodgeCancel
             AccessTools.FieldRefAccess<Character, ZSyncAnimation>("m_zanim");
         private static int _tries;
         private static float _stuckSince = -1f;
-        private static int[] _calm = new int[0];
+        private static int[] _calmPoses = new int[0];
         internal static readonly AccessTools.FieldRef<Character, bool> Blocking =
             AccessTools.FieldRefAccess<Character, bool>("m_blocking");
         internal static readonly MethodInfo ClearQueue =
@@ -149,7 +149,7 @@ namespace DodgeCancel
             {
                 // remember the last pose we genuinely drew while no attack was
                 // going on, one entry per layer
-                if (_calm.Length != a.layerCount) _calm = new int[a.layerCount];
+                if (_calmPoses.Length != a.layerCount) _calmPoses = new int[a.layerCount];
                 bool frozen = me.InAttack();
                 if (!frozen)
                 {
@@ -157,7 +157,7 @@ namespace DodgeCancel
                     // never stored as the pose to return to.
                     for (int l = 0; l < a.layerCount; l++)
                         if (!a.IsInTransition(l))
-                            _calm[l] = a.GetCurrentAnimatorStateInfo(l).fullPathHash;
+                            _calmPoses[l] = a.GetCurrentAnimatorStateInfo(l).fullPathHash;
                 }
                 // Only cancels made in the last 30 s are watched.
                 bool wasCancelled = Time.time - LastCancel <= 30f;
@@ -184,7 +184,7 @@ namespace DodgeCancel
                 ZAnim(me)?.SetTrigger("attack_abort");
                 for (int l = 0; l < a.layerCount; l++)
                 {
-                    int hash = _calm[l];
+                    int hash = _calmPoses[l];
                     if (hash == 0) continue;
                     a.CrossFadeInFixedTime(hash, 0.1f, l);
                 }
