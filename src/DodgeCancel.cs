@@ -304,7 +304,7 @@ namespace DodgeCancel
     {
         static readonly AccessTools.FieldRef<CharacterAnimEvent, Character> Owner =
             AccessTools.FieldRefAccess<CharacterAnimEvent, Character>("m_character");
-        static readonly AccessTools.FieldRef<CharacterAnimEvent, Animator> An =
+        static readonly AccessTools.FieldRef<CharacterAnimEvent, Animator> EventAnim =
             AccessTools.FieldRefAccess<CharacterAnimEvent, Animator>("m_animator");
 
         /// <summary>
@@ -315,7 +315,7 @@ namespace DodgeCancel
         {
             if (!DodgeCancelPlugin.Skipping) return;
             if (!DodgeCancelPlugin.IsMe(Owner(__instance))) return;
-            Animator a = An(__instance);
+            Animator a = EventAnim(__instance);
             if (a != null) a.speed = Mathf.Max(1f, DodgeCancelPlugin.FastSpeed.Value);
         }
     }
