@@ -115,8 +115,7 @@ namespace DodgeCancel
                 if (ClearQueue != null) ClearQueue.Invoke(p, null);
             }
             catch { }
-            // The minimum of 0.1 s keeps a zero or negative setting from ending the skip at once;
-            // the default of 0.75 gives 0.75 s.
+            // The minimum of 0.1 s keeps a zero or negative setting from ending the skip at once.
             SkipUntil = Time.time + Mathf.Max(0.1f, MaxSeconds.Value);
             // StartAttack is refused for as long as the skip lasts.
             NoAttackUntil = SkipUntil;
@@ -161,8 +160,7 @@ namespace DodgeCancel
                 }
                 // Only cancels made in the last 30 s are watched.
                 bool wasCancelled = Time.time - LastCancel <= 30f;
-                // The default of 0.5 s is used as is; settings outside 0.2 to 3 s are held to that
-                // range.
+                // Settings outside 0.2 to 3 s are held to that range.
                 float after = Mathf.Clamp(UnstickAfter.Value, 0.2f, 3f);
                 // With a cancel at t=10 and the default of 0.5 s, the unstick check is armed from
                 // 10.5 to 40.
